@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -30,6 +29,8 @@ public class WindowsClientTests : IDisposable
     private string Settings { get { return Path.Combine(data, "HereToThere", "Store", "server.txt"); } }
 
     private string Browser { get { return Path.Combine(data, "Google", "Chrome", "Application", "chrome.exe"); } }
+
+    private string BrowserArguments { get { return Browser + ".args"; } }
 
     private static int Main(params string[] args)
     {
@@ -74,8 +75,8 @@ public class WindowsClientTests : IDisposable
     {
         WriteBrowser("755");
         using (Form form = Window()) Assert.Equal("업무 화면을 열었습니다.", Open(form, "http://127.0.0.1:8080/"));
-        for (int i = 0; i < 100 && !File.Exists(Browser + ".args"); i++) Thread.Sleep(100);
-        Assert.Equal("--app=http://127.0.0.1:8080/", File.ReadAllText(Browser + ".args").Trim());
+        for (int i = 0; i < 100 && !File.Exists(BrowserArguments); i++) Thread.Sleep(100);
+        Assert.Equal("--app=http://127.0.0.1:8080/", File.ReadAllText(BrowserArguments).Trim());
         Assert.Equal("http://127.0.0.1:8080/", File.ReadAllText(Settings));
     }
 
@@ -95,7 +96,7 @@ public class WindowsClientTests : IDisposable
         WriteBrowser("755");
         using (Form form = Window()) Assert.Equal("배달대행사가 안내한 HTTPS 주소 또는 이 PC에서 실행 중인 로컬 주소를 입력하세요.", Open(form, "http://store.example/"));
         Assert.False(File.Exists(Settings));
-        Assert.False(File.Exists(Browser + ".args"));
+        Assert.False(File.Exists(BrowserArguments));
     }
 
     [Fact]
