@@ -60,7 +60,7 @@ public class WindowsClientTests : IDisposable
     private void WriteBrowser(string mode)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Browser));
-        File.WriteAllText(Browser, "#!/bin/sh\necho \"$@\" > \"" + Browser + ".args\"\n");
+        File.WriteAllText(Browser, "#!/bin/sh\necho \"$@\" > \"" + BrowserArguments + "\"\n");
         Process.Start("chmod", mode + " \"" + Browser + "\"").WaitForExit();
     }
 
