@@ -131,7 +131,7 @@ internal sealed class WindowsClient : Form
     {
         // Validates one address without opening a window. The exit code is 0 when the address
         // passes and 1 otherwise.
-        if (args.Length == 2 && args[0] == "--check-address") { Uri checked_; return TryReadAddress(args[1], out checked_) ? 0 : 1; }
+        if (args.Length == 2 && args[0] == "--check-address") return TryReadAddress(args[1], out _) ? 0 : 1;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new WindowsClient());
